@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace FenlaLor
+{
+    [RunInstaller(true)]
+    public class ProjectInstaller : Installer
+    {
+        private System.ComponentModel.IContainer components = null;
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller1;
+        private System.ServiceProcess.ServiceInstaller serviceInstaller1;
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.serviceProcessInstaller1 = new ServiceProcessInstaller();
+            this.serviceInstaller1 = new ServiceInstaller();
+
+            // 
+            // serviceProcessInstaller1
+            // 
+            this.serviceProcessInstaller1.Account = ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller1.Password = null;
+            this.serviceProcessInstaller1.Username = null;
+            // 
+            // serviceInstaller1
+            // 
+            this.serviceInstaller1.Description = "Manage Hard-Disk FreeFall protection WMI requests";
+            this.serviceInstaller1.DisplayName = "Free Fall Data Protection WMI Service";
+            this.serviceInstaller1.ServiceName = "FenlaLor";
+            this.serviceInstaller1.StartType = ServiceStartMode.Automatic;
+            // 
+            // ProjectInstaller
+            // 
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.serviceProcessInstaller1,
+            this.serviceInstaller1});
+
+        }
+    }
+}
