@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Microsoft.Management.Infrastructure;
 using Microsoft.Management.Infrastructure.Options;
+using CimType = Microsoft.Management.Infrastructure.CimType;
 using System.Windows.Forms;
 using System.Security.Principal;
 
