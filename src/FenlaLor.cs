@@ -202,7 +202,10 @@ namespace FenlaLor
                     catch
                     {
                     }
-                    serverPipe = new NamedPipeServerStream("BrariTixWmi_1.0.9.0_Pipe",PipeDirection.InOut,1,PipeTransmissionMode.Message,PipeOptions.Asynchronous ,1, 1, sec);
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                        serverPipe = new NamedPipeServerStream("BrariTixWmi_1.0.9.0_Pipe",PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous ,1, 1);
+                    else
+                        serverPipe = new NamedPipeServerStream("BrariTixWmi_1.0.9.0_Pipe",PipeDirection.InOut,1,PipeTransmissionMode.Message,PipeOptions.Asynchronous ,1, 1, sec);
                     PrintDebug("Waiting for a connection...");
                     serverPipe.WaitForConnection();
                     commandReceived = "";
@@ -229,8 +232,9 @@ namespace FenlaLor
                 if (isConnected)
                 {
                     var buffer = new byte[1];
-                    serverPipe.Read(buffer, 0, 1);
-                    if (Convert.ToChar(buffer[0]) != terminatorChar)
+                    if (serverPipe.Read(buffer, 0, 1) == 0)
+                        serverPipe.Disconnect();
+                    else if (Convert.ToChar(buffer[0]) != terminatorChar)
                     {
                         commandReceived += Convert.ToChar(buffer[0]);
                     }
