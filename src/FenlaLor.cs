@@ -571,6 +571,7 @@ namespace FenlaLor
             {
                 PrintDebug("Tokens not found, BIOS does not support FFP Token");
                 FFP_Token_Status = false;
+                newTokenStatus = "TOKEN IS DISABLE";
             }
         }
 

@@ -120,6 +120,12 @@ namespace FenlaLor.Tests
         }
 
         [Fact]
+        public void EnableWithoutFFPTokensAnswersDisabledAndTheServiceGoesOn()
+        {
+            Assert.Equal(new[] { "TOKEN IS DISABLE$", "Ver:1.0.9.0$" }, Send(Table(), "getBiosTokenParams", "enableTokenWMI", "getWMIServiceVersion").Skip(1));
+        }
+
+        [Fact]
         public void AnUnknownCommandGetsNoReplyAndTheNextIsAnswered()
         {
             Assert.Equal(new[] { "Ver:1.0.9.0$" }, Send(SampleTable, "getTokenWMI$getWMIServiceVersion"));
