@@ -36,8 +36,6 @@ namespace Microsoft.Management.Infrastructure
 
         public CimMethodResult InvokeMethod(string namespaceName, CimInstance instance, string methodName, CimMethodParametersCollection methodParameters)
         {
-            if (instance.ClassName != "BFn" || methodName != "DoBFn")
-                throw new InvalidOperationException("No method " + methodName + " on " + instance.ClassName);
             var data = (CimInstance)methodParameters.First(p => p.Name == "Data").Value;
             var result = new CimInstance("BDat");
             result.CimInstanceProperties.Add(CimProperty.Create("Bytes", SmBios.DoBFn((byte[])data.CimInstanceProperties.First(p => p.Name == "Bytes").Value), CimType.UInt8Array, CimFlags.ReadOnly));
@@ -47,11 +45,8 @@ namespace Microsoft.Management.Infrastructure
 
     public class CimInstance
     {
-        internal string ClassName;
-
         public CimInstance(string className)
         {
-            ClassName = className;
         }
 
         public List<CimProperty> CimInstanceProperties { get; } = new List<CimProperty>();

@@ -25,13 +25,12 @@ namespace Wmi
             uint res2;
             if (cbClass == 1)
             {
-                tokenMemory[arg1] = BitConverter.ToUInt32(buffer, 8);
-                res2 = tokenMemory[arg1];
+                res2 = tokenMemory[arg1] = BitConverter.ToUInt32(buffer, 8);
             }
             else
             {
                 ushort[] token = FindToken(Tables(), arg1);
-                res2 = token != null && Read(token[1]) == token[2] ? 1u : 0u;
+                res2 = token != null && Read(token[0]) == token[1] ? 1u : 0u;
             }
             BitConverter.GetBytes(0u).CopyTo(result, 20);
             BitConverter.GetBytes(res2).CopyTo(result, 24);
@@ -45,7 +44,7 @@ namespace Wmi
         }
 
         // Walks the SMBIOS structures; in each DA structure (type 0xDA), 6-byte tokens (id, location, value)
-        // follow its 11-byte header up to the structure's length. Answers {id, location, value}, or null.
+        // follow its 11-byte header up to the structure's length. Answers the token's {location, value}, or null.
         private static ushort[] FindToken(byte[] tables, uint tokenId)
         {
             int i = 0;
@@ -57,7 +56,7 @@ namespace Wmi
                     for (int t = i + 11; t + 6 <= i + length; t += 6)
                     {
                         if (BitConverter.ToUInt16(tables, t) == tokenId)
-                            return new[] { (ushort)tokenId, BitConverter.ToUInt16(tables, t + 2), BitConverter.ToUInt16(tables, t + 4) };
+                            return new[] { BitConverter.ToUInt16(tables, t + 2), BitConverter.ToUInt16(tables, t + 4) };
                     }
                 }
                 i += length;

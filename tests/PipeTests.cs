@@ -15,12 +15,12 @@ namespace FenlaLor.Tests
         private class StartedService : FenlaLor
         {
             public StartedService() { OnStart(new string[0]); }
-            public void Stop() { OnStop(); }
+            public void CallOnStop() { OnStop(); }
         }
 
         private readonly StartedService service = new StartedService();
 
-        public void Dispose() { service.Stop(); }
+        public void Dispose() { service.CallOnStop(); }
     }
 
     public class PipeTests : IClassFixture<ServiceFixture>
