@@ -353,6 +353,7 @@ namespace FenlaLor
                 byte[] bytes = bytesArray;
                 int length = bytes.Length;
                 bool structureFound = false;
+                int structureStart = 0;
                 for (int i = 0; i < length; i++)
                 {
                     currentByte = bytes[i];
@@ -365,8 +366,13 @@ namespace FenlaLor
                     {
                         nextByte = 0;
                     }
-                    if (structureFound == false)
+                    if (structureFound == false && i == structureStart)
                     {
+                        //the next structure follows this one's formatted area and its strings, which end with two zero bytes
+                        structureStart = i + nextByte;
+                        while (structureStart + 1 < length && (bytes[structureStart] != 0 || bytes[structureStart + 1] != 0))
+                            structureStart++;
+                        structureStart += 2;
                         if (currentByte == 0xDA) // found a da structure
                         {
                             structureFound = true;

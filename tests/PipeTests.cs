@@ -67,10 +67,11 @@ namespace FenlaLor.Tests
             return reply.ToString();
         }
 
-        // A table with a BIOS structure and, where tokens (id, location, value each) are given, a DA structure holding them.
+        // A table with a BIOS structure, whose one string holds the byte 0xDA, and, where tokens (id, location, value each)
+        // are given, a DA structure holding them.
         private static string Table(params ushort[] tokens)
         {
-            var bytes = new List<byte> { 0, 4, 0, 0, 0, 0 };
+            var bytes = new List<byte> { 0, 4, 0, 0, 0xDA, 0x40, 0, 0 };
             if (tokens.Length > 0)
             {
                 bytes.AddRange(new byte[] { 0xDA, (byte)(11 + tokens.Length * 2), 1, 0, 0xB2, 0, 1, 1, 0, 0, 0 });
@@ -114,6 +115,7 @@ namespace FenlaLor.Tests
             string noDAStructure = Send(Table(), "getBiosTokenParams")[0];
             Assert.StartsWith("FFPTokenFound=False&", noDAStructure);
             Assert.Contains("&WSMTTokenFound=False&", noDAStructure);
+            // The DA structure is found past the 0xDA byte in the BIOS structure's string.
             string unknownEnableValue = Send(Table(677, 65, 0xFFFF, 678, 65, 0, 1260, 66, 1, 1261, 66, 0), "getBiosTokenParams")[0];
             Assert.StartsWith("FFPTokenFound=False&", unknownEnableValue);
             Assert.Contains("&WSMTTokenFound=True&", unknownEnableValue);
