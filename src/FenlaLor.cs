@@ -242,7 +242,14 @@ namespace FenlaLor
                     {
                         commandReceived = commandReceived.Trim();
                         PrintDebug("Received command: " + commandReceived);
-                        ParseCommand(commandReceived);
+                        try
+                        {
+                            ParseCommand(commandReceived);
+                        }
+                        catch (System.IO.IOException ex) // the client closed before its reply
+                        {
+                            PrintDebug("GetBytesThread exception: " + ex);
+                        }
                         commandReceived = "";
                     }
                 }

@@ -138,6 +138,12 @@ namespace FenlaLor.Tests
         {
             Send(SampleTable, "getWMIServiceVersion");
             Assert.Equal(new[] { "Ver:1.0.9.0$" }, Send(SampleTable, "getWMIServiceVersion"));
+            using (var pipe = new NamedPipeClientStream(".", "BrariTixWmi_1.0.9.0_Pipe", PipeDirection.InOut))
+            {
+                pipe.Connect(10000);
+                pipe.Write(Encoding.ASCII.GetBytes("getBiosTokenParams$"), 0, 19); // and closes before the reply
+            }
+            Assert.Equal(new[] { "Ver:1.0.9.0$" }, Send(SampleTable, "getWMIServiceVersion"));
         }
     }
 }
