@@ -500,6 +500,7 @@ namespace FenlaLor
 
             //data to be returned
             resultBytes = (byte[])((CimInstance)session.InvokeMethod(nameSpace, cimInstanceOfBFn, "DoBFn", cimMethodParams).OutParameters.First().Value).CimInstanceProperties.FirstOrDefault().Value;
+            session.Dispose();
 
             //the first bytes of the result buffer are read as a command buffer
             resultBufferBytes = new byte[36];
@@ -569,6 +570,7 @@ namespace FenlaLor
                 CimMethodParametersCollection cimMethodParams = new CimMethodParametersCollection { CimMethodParameter.Create("Data", BDatCimInstance, CimType.Instance, CimFlags.In) };
 
                 byte[] resultBytes = (byte[])((CimInstance)session.InvokeMethod(nameSpace, cimInstanceOfBFn, "DoBFn", cimMethodParams).OutParameters.First().Value).CimInstanceProperties.First().Value;
+                session.Dispose();
 
                 //the first bytes of the result buffer are read as a command buffer
                 byte[] resultBufferBytes = new byte[36];

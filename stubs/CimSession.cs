@@ -21,7 +21,7 @@ namespace Microsoft.Management.Infrastructure
     [Flags]
     public enum CimFlags { ReadOnly = 1, In = 2 }
 
-    public class CimSession
+    public class CimSession : IDisposable
     {
         public static CimSession Create(string computerName, DComSessionOptions sessionOptions)
         {
@@ -40,6 +40,10 @@ namespace Microsoft.Management.Infrastructure
             var result = new CimInstance("BDat");
             result.CimInstanceProperties.Add(CimProperty.Create("Bytes", SmBios.DoBFn((byte[])data.CimInstanceProperties.First(p => p.Name == "Bytes").Value), CimType.UInt8Array, CimFlags.ReadOnly));
             return new CimMethodResult { OutParameters = { CimMethodParameter.Create("Data", result, CimType.Instance, CimFlags.ReadOnly) } };
+        }
+
+        public void Dispose()
+        {
         }
     }
 
