@@ -269,7 +269,7 @@ namespace FenlaLor
                     string result = "Ver:" + wmiServiceVersion;
                     PrintDebug(result);
                     byte[] versionBytes = Encoding.ASCII.GetBytes(result);
-                    serverPipe.Write(versionBytes, 0, (int)versionBytes.Length);
+                    serverPipe.Write(versionBytes, 0, versionBytes.Length);
                     serverPipe.WriteByte(terminatorByte);
                 break;
                 case "getBiosTokenParams":
@@ -288,19 +288,19 @@ namespace FenlaLor
                         "Disable.Value=" + Disable_FFP_Token.Value;
                     PrintDebug(resultTest);
                     byte[] resultBytes = Encoding.ASCII.GetBytes(resultTest);
-                    serverPipe.Write(resultBytes, 0, (int)resultBytes.Length);
+                    serverPipe.Write(resultBytes, 0, resultBytes.Length);
                     serverPipe.WriteByte(terminatorByte);
                     break;
                 case "enableTokenWMI":                    
                     SetFFPTokenStatus_WMI(Enable_FFP_Token);
                     byte[] enableRes = Encoding.ASCII.GetBytes(newTokenStatus);
-                    serverPipe.Write(enableRes, 0, (int)enableRes.Length);
+                    serverPipe.Write(enableRes, 0, enableRes.Length);
                     serverPipe.WriteByte(terminatorByte);
                     break;
                 case "disableTokenWMI":
                     SetFFPTokenStatus_WMI(Disable_FFP_Token);
                     byte[] disableRes = Encoding.ASCII.GetBytes(newTokenStatus);
-                    serverPipe.Write(disableRes, 0, (int)disableRes.Length);
+                    serverPipe.Write(disableRes, 0, disableRes.Length);
                     serverPipe.WriteByte(terminatorByte);
                     break;
                 default:
@@ -466,7 +466,7 @@ namespace FenlaLor
 
             Bytes[4] = 236;
             Bytes[5] = 4;
-            Bytes[8] = (byte)0x01;
+            Bytes[8] = 0x01;
 
             CimInstance BDatCimInstance = new CimInstance("BDat");
             BDatCimInstance.CimInstanceProperties.Add(CimProperty.Create("Bytes", Bytes, CimType.UInt8Array, CimFlags.ReadOnly));
@@ -490,7 +490,7 @@ namespace FenlaLor
 
             Bytes[4] = 165;
             Bytes[5] = 2;
-            Bytes[8] = (byte)0x01;
+            Bytes[8] = 0x01;
 
             BDatCimInstance = new CimInstance("BDat");
             BDatCimInstance.CimInstanceProperties.Add(CimProperty.Create("Bytes", Bytes, CimType.UInt8Array, CimFlags.ReadOnly));
