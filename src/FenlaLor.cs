@@ -330,7 +330,7 @@ namespace FenlaLor
                 PrintDebug("Exception: " + ex);
             }
         }
-        static void GetSupportedTokens(byte[] bytesArray)
+        static void GetSupportedTokens(byte[] bytes)
         {
             WSMT_Token_Found = false;
             Enable_WSMT_Token.TokenId = 0;
@@ -357,7 +357,6 @@ namespace FenlaLor
             {
                 int currentByte;
                 int nextByte;
-                byte[] bytes = bytesArray;
                 int length = bytes.Length;
                 bool structureFound = false;
                 int structureStart = 0;
