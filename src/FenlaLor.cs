@@ -463,8 +463,8 @@ namespace FenlaLor
             CimInstance cimInstanceOfBFn = enumeratedInstances.First();
             PrintDebug("BFn class instance enumerated with success");
 
-            Bytes[4] = 236;
-            Bytes[5] = 4;
+            Bytes[4] = (byte)(ENABLE_WSMT_TOKEN & 0x00FF);
+            Bytes[5] = (byte)((ENABLE_WSMT_TOKEN & 0xFF00) >> 8);
             Bytes[8] = 0x01;
 
             CimInstance BDatCimInstance = new CimInstance("BDat");
@@ -487,8 +487,8 @@ namespace FenlaLor
             else
 				WSMT_Token_Status = false;
 
-            Bytes[4] = 165;
-            Bytes[5] = 2;
+            Bytes[4] = (byte)(ENABLE_FFP_TOKEN & 0x00FF);
+            Bytes[5] = (byte)((ENABLE_FFP_TOKEN & 0xFF00) >> 8);
             Bytes[8] = 0x01;
 
             BDatCimInstance = new CimInstance("BDat");
