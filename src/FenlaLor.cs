@@ -54,8 +54,8 @@ namespace FenlaLor
         private static String commandReceived = "";
         private static Char terminatorChar = '$';
         private static byte terminatorByte = Convert.ToByte(terminatorChar);
-        private static Char spaceChar = '&';
-        private static byte spaceByte = Convert.ToByte(terminatorChar);
+        private static Char separatorChar = '&';
+        private static byte separatorByte = Convert.ToByte(separatorChar);
         private static Semaphore connectionSemaphore = new Semaphore(0, 1);
         static UInt16 DACommandPort = 0x00;
         static byte DACommandCode = 0x00;
@@ -274,17 +274,17 @@ namespace FenlaLor
                 break;
                 case "getBiosTokenParams":
                     GetSMBiosData();
-                    string resultTest = "FFPTokenFound=" + FFP_Token_Found.ToString() + spaceChar +
-                        "FFPTokenStatus=" + FFP_Token_Status.ToString() + spaceChar +
-                        "WSMTTokenFound=" + WSMT_Token_Found.ToString() + spaceChar +
-                        "WSMTTokenStatus=" + WSMT_Token_Status.ToString() + spaceChar +
-                        "DACommand.Port=" + DACommandPort + spaceChar +
-                        "DACommand.Code=" + DACommandCode + spaceChar +
-                        "Enable.TokenId=" + Enable_FFP_Token.TokenId + spaceChar +
-                        "Enable.Location=" + Enable_FFP_Token.Location + spaceChar +
-                        "Enable.Value=" + Enable_FFP_Token.Value + spaceChar +
-                        "Disable.TokenId=" + Disable_FFP_Token.TokenId + spaceChar +
-                        "Disable.Location=" + Disable_FFP_Token.Location + spaceChar +
+                    string resultTest = "FFPTokenFound=" + FFP_Token_Found.ToString() + separatorChar +
+                        "FFPTokenStatus=" + FFP_Token_Status.ToString() + separatorChar +
+                        "WSMTTokenFound=" + WSMT_Token_Found.ToString() + separatorChar +
+                        "WSMTTokenStatus=" + WSMT_Token_Status.ToString() + separatorChar +
+                        "DACommand.Port=" + DACommandPort + separatorChar +
+                        "DACommand.Code=" + DACommandCode + separatorChar +
+                        "Enable.TokenId=" + Enable_FFP_Token.TokenId + separatorChar +
+                        "Enable.Location=" + Enable_FFP_Token.Location + separatorChar +
+                        "Enable.Value=" + Enable_FFP_Token.Value + separatorChar +
+                        "Disable.TokenId=" + Disable_FFP_Token.TokenId + separatorChar +
+                        "Disable.Location=" + Disable_FFP_Token.Location + separatorChar +
                         "Disable.Value=" + Disable_FFP_Token.Value;
                     PrintDebug(resultTest);
                     byte[] resultBytes = Encoding.ASCII.GetBytes(resultTest);
