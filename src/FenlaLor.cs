@@ -274,7 +274,7 @@ namespace FenlaLor
                 break;
                 case "getBiosTokenParams":
                     GetSMBiosData();
-                    string resultTest = "FFPTokenFound=" + FFP_Token_Found.ToString() + separatorChar +
+                    string tokenParams = "FFPTokenFound=" + FFP_Token_Found.ToString() + separatorChar +
                         "FFPTokenStatus=" + FFP_Token_Status.ToString() + separatorChar +
                         "WSMTTokenFound=" + WSMT_Token_Found.ToString() + separatorChar +
                         "WSMTTokenStatus=" + WSMT_Token_Status.ToString() + separatorChar +
@@ -286,8 +286,8 @@ namespace FenlaLor
                         "Disable.TokenId=" + Disable_FFP_Token.TokenId + separatorChar +
                         "Disable.Location=" + Disable_FFP_Token.Location + separatorChar +
                         "Disable.Value=" + Disable_FFP_Token.Value;
-                    PrintDebug(resultTest);
-                    byte[] resultBytes = Encoding.ASCII.GetBytes(resultTest);
+                    PrintDebug(tokenParams);
+                    byte[] resultBytes = Encoding.ASCII.GetBytes(tokenParams);
                     serverPipe.Write(resultBytes, 0, resultBytes.Length);
                     serverPipe.WriteByte(terminatorByte);
                     break;
