@@ -141,7 +141,8 @@ namespace FenlaLor.Tests
             using (var pipe = new NamedPipeClientStream(".", "BrariTixWmi_1.0.9.0_Pipe", PipeDirection.InOut))
             {
                 pipe.Connect(10000);
-                pipe.Write(Encoding.ASCII.GetBytes("getBiosTokenParams$"), 0, 19); // and closes before the reply
+                byte[] command = Encoding.ASCII.GetBytes("getBiosTokenParams$");
+                pipe.Write(command, 0, command.Length); // and closes before the reply
             }
             Assert.Equal(new[] { "Ver:1.0.9.0$" }, Send(SampleTable, "getWMIServiceVersion"));
         }
